@@ -3,7 +3,8 @@
  * A job holds its limit flags; the process that is assigned to it leads its own process group, so
  * the processes it starts are born in the job, and with kill-on-close a watcher kills that group
  * once the job's handle, the write end of a pipe that only the launcher holds, closes at its exit.
- * A launcher that a shell starts at the head of a pipeline shares its group with the rest of it. */
+ * A launcher that a shell starts at the head of a pipeline shares its group with the rest of it, and one
+ * that a shell without job control starts is stopped if it reads that shell's terminal. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
