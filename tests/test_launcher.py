@@ -27,11 +27,11 @@ class LauncherTest(unittest.TestCase):
             f.write("original\n")
 
     def configure(self, script_text, **changes):
-        self.script = os.path.join(self.folder.name, "script.py")
-        with open(self.script, "w") as f:
+        script = os.path.join(self.folder.name, "script.py")
+        with open(script, "w") as f:
             f.write(script_text)
         settings = {}
-        for field, path in (("original", self.original), ("python", os.path.realpath(sys.executable)), ("script", self.script)):
+        for field, path in (("original", self.original), ("python", os.path.realpath(sys.executable)), ("script", script)):
             settings[field], settings[field + "_sha256"] = path, digest(path)
         settings.update(changes)
         with open(SETTINGS, "w") as f:
