@@ -89,8 +89,9 @@ internal class NativeWatchBootstrap
             // launcher alive.
             Thread input = new Thread(() => { try { Pump(Console.OpenStandardInput(), p.StandardInput.BaseStream); p.StandardInput.Close(); } catch (IOException) { } });
             input.IsBackground = true; input.Start();
-            Thread output = new Thread(() => Pump(p.StandardOutput.BaseStream, Console.OpenStandardOutput()));
-            Thread error = new Thread(() => Pump(p.StandardError.BaseStream, Console.OpenStandardError()));
+            // A consumer that closes its end passes the broken pipe on to the child.
+            Thread output = new Thread(() => { try { Pump(p.StandardOutput.BaseStream, Console.OpenStandardOutput()); } catch (IOException) { p.StandardOutput.Close(); } });
+            Thread error = new Thread(() => { try { Pump(p.StandardError.BaseStream, Console.OpenStandardError()); } catch (IOException) { p.StandardError.Close(); } });
             output.Start(); error.Start();
             // Joining after exit drains any output still in the pipes before the exit code is
             // returned.

@@ -48,6 +48,11 @@ class LauncherTest(unittest.TestCase):
         self.assertEqual(rest, "from stdin\n")
         self.assertEqual(run.stderr, b"to stderr\n")
         self.assertEqual(run.returncode, 3)
+        self.configure("import sys\ntry:\n    while True: print('line')\nexcept BrokenPipeError:\n    sys.exit(4)\n")
+        launcher = subprocess.Popen([LAUNCHER], stdin=subprocess.DEVNULL, stdout=subprocess.PIPE, stderr=subprocess.DEVNULL)
+        launcher.stdout.readline()
+        launcher.stdout.close()
+        self.assertEqual(launcher.wait(timeout=60), 4)
 
     def test_refusals_end_in_78_before_the_script_runs(self):
         marker = os.path.join(self.folder.name, "ran")
