@@ -74,7 +74,7 @@ internal class NativeWatchBootstrap
         try {
             string cfg = Path.ChangeExtension(Process.GetCurrentProcess().MainModule.FileName, ".json");
             var items = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(cfg));
-            string original = Pin(items,"original"), python = Pin(items,"python"), script = Pin(items,"script");
+            Pin(items,"original"); string python = Pin(items,"python"), script = Pin(items,"script");
             // Must run before Process.Start so the child is born inside the job; with
             // kill-on-close, the child dies when this process exits and the job handle closes.
             OwnProcessTree();
